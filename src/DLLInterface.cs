@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using System.Xml;
 using System.IO;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace ConsoleInterface
 {
@@ -17,6 +18,15 @@ namespace ConsoleInterface
 		/// </summary>
 		private static Dictionary<PlatformType, Platform> mPlatforms = new Dictionary<PlatformType, Platform>();
 		private static SharedSettings	mSharedSettings;
+
+		[DllImport("kernel32")]
+		private static extern IntPtr LoadLibrary( String FileName );
+
+		[DllImport("kernel32")]
+		private static extern IntPtr GetProcAddress( IntPtr Module, String ProcName );
+
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+		private delegate IntPtr GetConsoleSupportDelegate();
 
 		/// <summary>
 		/// Thread entry point that runs a message loop for the progress window until the form
@@ -117,6 +127,26 @@ namespace ConsoleInterface
 		}
 
 		/// <summary>
+		/// Loads a platform's tools module and returns the console support its GetConsoleSupport
+		/// entry point hands back, or null when the module or the entry point is missing.
+		/// </summary>
+		private static unsafe FConsoleSupport* LoadPlatformDLL( String DllPath )
+		{
+			IntPtr Module = LoadLibrary( DllPath );
+			if (Module == IntPtr.Zero)
+			{
+				return null;
+			}
+
+			IntPtr EntryPoint = GetProcAddress( Module, "GetConsoleSupport" );
+			if (EntryPoint == IntPtr.Zero)
+			{
+				return null;
+			}
+			return (FConsoleSupport*)Marshal.GetDelegateForFunctionPointer<GetConsoleSupportDelegate>( EntryPoint )();
+		}
+
+		/// <summary>
 		/// Loads a platform if it's supported.
 		/// </summary>
 		public static unsafe PlatformType LoadPlatform( PlatformType PlatformsToLoad, PlatformType CurrentType, String ToolFolder, String ToolPrefix )
@@ -148,6 +178,11 @@ namespace ConsoleInterface
 		/// </summary>
 		public static PlatformType LoadPlatforms( PlatformType PlatformsToLoad )
 		{
+			// The progress window runs on a thread of its own until the event is set.
+			ManualResetEvent AliveEvent = new ManualResetEvent( false );
+			Thread UIThread = new Thread( EnumeratingPlatformsUIThread );
+			UIThread.Start( AliveEvent );
+
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.PC, "Win32", "Windows" );
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.PCServer, "Win32", "Windows" );
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.PCConsole, "Win32", "Windows" );
@@ -157,6 +192,14 @@ namespace ConsoleInterface
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.IPhone, "IPhone", "IPhone" );
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.Android, "Android", "Android" );
 			PlatformsToLoad = LoadPlatform( PlatformsToLoad, PlatformType.NGP, "NGP", "NGP" );
+
+			foreach (Platform CurrentPlatform in mPlatforms.Values)
+			{
+				CurrentPlatform.EnumerateAvailableTargets();
+			}
+
+			AliveEvent.Set();
+			UIThread.Join();
 			return PlatformsToLoad;
 		}
 

@@ -165,6 +165,26 @@ namespace ConsoleInterface
             mTargets = new Dictionary<string, PlatformTarget>();
         }
 
+		/// <summary>
+		/// Asks the module for its targets and adds each one not yet known by name.
+		/// </summary>
+		internal unsafe void EnumerateAvailableTargets()
+		{
+			int NumTargets = ConsoleSupport->GetNumTargets();
+			int DefaultTargetIndex = ConsoleSupport->GetDefaultTarget();
+
+			for (int TargetIndex = 0; TargetIndex < NumTargets; TargetIndex++)
+			{
+				string TargetName = ConsoleSupport->GetTargetName(TargetIndex);
+				if (mTargets.ContainsKey(TargetName) == false)
+				{
+					mTargets.Add(TargetName, new PlatformTarget(TargetName, TargetIndex == DefaultTargetIndex));
+				}
+			}
+
+			mTargetEnumerationCount = NumTargets;
+		}
+
         /// <summary>
         /// Path keeps its trailing separator. When FullName has no separator, Path is left
         /// unchanged and the whole name becomes the pattern.
@@ -314,7 +334,7 @@ namespace ConsoleInterface
 				{
 					string FullTOCPath = Path.Combine(TOCPath, TOCName);
 
-					TocAddFile(TOCInfoList, BuildSettings, new FileInfo(FullTOCPath), LibraryFullPath, null);
+					TocAddFile(TOCInfoList, BuildSettings, new FileInfo(FullTOCPath), LibraryFullPath.Replace('/', '\\'), null);
 				}
 			}
 			catch (Exception ex)
@@ -331,6 +351,40 @@ namespace ConsoleInterface
 
             return TOCInfoList;
         }
+
+		/// <summary>
+		/// Lists the files of each group meant for this platform and, when a tag set is chosen,
+		/// tagged with one of its tags. A file set's path without a folder is under the tree root.
+		/// </summary>
+		private void ProcessFileGroups(List<TOCInfo> TOC, FileGroup[] FileGroups, TOCSettings BuildSettings, Tag[] SyncTags, List<string> NotPlatforms, List<string> NotLanguages, List<string> NotGames, string Language, string TexExtension)
+		{
+			foreach (FileGroup Group in FileGroups)
+			{
+				bool bIsTagged = (SyncTags == null);
+				if (SyncTags != null)
+				{
+					foreach (Tag SyncTag in SyncTags)
+					{
+						if (string.Compare(SyncTag.Name, Group.Tag, true) == 0)
+						{
+							bIsTagged = true;
+						}
+					}
+				}
+
+				if (IsMatchingPlatform(Group) && bIsTagged)
+				{
+					foreach (FileSet CurrentSet in Group.Files)
+					{
+						string SourceFolder = "";
+						string SourcePattern = null;
+
+						GetPathAndPattern(CurrentSet.Path, ref SourceFolder, ref SourcePattern);
+						TocIncludeFiles(TOC, BuildSettings, SourceFolder, SourcePattern, CurrentSet, Group, NotPlatforms, NotLanguages, NotGames, Language, TexExtension);
+					}
+				}
+			}
+		}
 
         /// <summary>
         /// Adds a single file to the TOC, unless it is already listed
@@ -1123,9 +1177,8 @@ namespace ConsoleInterface
 			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, CRCMismatchedFiles, TOCList, true, ref NumBytesPublished);
 			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, CRCMismatchedFiles, TOCList, false, ref NumBytesPublished);
 
-            // NumBytesPublished already sums over all targets, so multiplying by the target count
-            // again makes the reported GB larger than the bytes copied.
-            long TotalSync = NumBytesPublished * CRCMismatchedFiles.Count;
+            // NumBytesPublished already sums over all targets.
+            long TotalSync = NumBytesPublished;
             double SizeInGB = TotalSync / (double)(1024 * 1024 * 1024);
 
 			DateTime EndTime = DateTime.UtcNow;
@@ -1617,6 +1670,15 @@ namespace ConsoleInterface
 
         #region IDisposable Members
 
+		/// <summary>
+		/// Drops the targets and the module's console support; the platform is invalid after.
+		/// </summary>
+		private unsafe void Cleanup()
+		{
+			mTargets.Clear();
+			mConsoleSupport = null;
+		}
+
         private void ReleaseResources()
         {
 	        Cleanup();
@@ -1794,6 +1856,37 @@ namespace ConsoleInterface
 
             return TOC;
         }
+
+		/// <summary>
+		/// Sends the files of every TOC to each host in TargetsToSync. A host that can't be reached
+		/// is left out.
+		/// </summary>
+		/// <returns>True if every host connected.</returns>
+		public bool TargetSync(TOCSettings BuildSettings, List<List<TOCInfo>> TOCList)
+		{
+			List<SyncFileSocket> Connections = new List<SyncFileSocket>();
+			bool IsReturnSuccess = true;
+
+			foreach (string CurrentTarget in BuildSettings.TargetsToSync)
+			{
+				SyncFileSocket Connection = new SyncFileSocket();
+				if (Connection.Connect(CurrentTarget, BuildSettings))
+				{
+					Connections.Add(Connection);
+				}
+				else
+				{
+					IsReturnSuccess = false;
+				}
+			}
+
+			foreach (List<TOCInfo> CurrentTOC in TOCList)
+			{
+				SyncFileSocket.SyncFiles(CurrentTOC, Connections.ToArray());
+			}
+
+			return IsReturnSuccess;
+		}
 
         /// <summary>
         /// This overload only builds the TOCs and syncs; it passes no disc-image or archive

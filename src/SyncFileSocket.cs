@@ -119,8 +119,9 @@ namespace ConsoleInterface
 			if( mSocket != null && mSocket.Connected == true )
 			{
 				// A short synchronous send counts as failure; the caller is not told how many
-				// bytes went out.
-				if( mSocket.Send( Bytes ) == Bytes.Length )
+				// bytes went out. Waiting on an async send keeps it in order behind the pending
+				// SendBytesAsync calls, which a plain Send can overtake under Mono.
+				if( mSocket.EndSend( mSocket.BeginSend( Bytes, 0, Bytes.Length, SocketFlags.None, null, null ) ) == Bytes.Length )
 				{
 					bSuccess = true;
 				}
@@ -310,6 +311,7 @@ namespace ConsoleInterface
 					{
 						s.SendUInt32( CRC );
 					}
+					Reader.Close();
 				}
 				catch( Exception )
 				{

@@ -61,6 +61,15 @@ namespace ConsoleInterface
 			TargetBaseDirectory = DefaultTargetDirectory.GetDefaultTargetDirectory();
 		}
 
+		/// <summary>
+		/// Returns the path to use for a file, synced or not. No setting points the source
+		/// elsewhere, so the path comes back as given.
+		/// </summary>
+		public String UpdateDirectoryWithCurrentSource( String Path, bool bIsForSync )
+		{
+			return Path;
+		}
+
         /// <summary>
         /// Writes formatted output with color settings.
         /// </summary>

@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace ConsoleInterface.Tests
+{
+	public class SocketTests
+	{
+		static byte[] Read(Stream Peer, int Count)
+		{
+			byte[] Bytes = new byte[Count];
+			for (int Offset = 0; Offset < Count; )
+			{
+				int Received = Peer.Read(Bytes, Offset, Count - Offset);
+				Assert.True(Received > 0);
+				Offset += Received;
+			}
+			return Bytes;
+		}
+
+		static int ReadInt32(Stream Peer)
+		{
+			return BitConverter.ToInt32(Read(Peer, 4), 0);
+		}
+
+		static string ReadString(Stream Peer)
+		{
+			return Encoding.UTF8.GetString(Read(Peer, ReadInt32(Peer)));
+		}
+
+		/// <summary>
+		/// CRC-32, polynomial 0x04C11DB7, most significant bit first, inverted on entry and exit.
+		/// </summary>
+		static uint CRC(byte[] Bytes)
+		{
+			uint Value = 0xFFFFFFFF;
+			foreach (byte Byte in Bytes)
+			{
+				Value ^= (uint)Byte << 24;
+				for (int Bit = 0; Bit < 8; Bit++)
+				{
+					Value = (Value & 0x80000000) != 0 ? (Value << 1) ^ 0x04C11DB7 : Value << 1;
+				}
+			}
+			return ~Value;
+		}
+
+		static TOCSettings Settings(StringBuilder Output)
+		{
+			TOCSettings BuildSettings = TestTree.Settings(Output);
+			BuildSettings.Languages = new[] { "INT" };
+			BuildSettings.TargetsToSync.Add("127.0.0.1");
+			return BuildSettings;
+		}
+
+		[Fact]
+		public void TargetSyncSendsEachFileWithItsCRC()
+		{
+			Platform PC = TestTree.PC();
+			TcpListener Listener = new TcpListener(IPAddress.Loopback, 21408);
+			Listener.Start();
+			try
+			{
+				Assert.True(PC.TargetSync(Settings(new StringBuilder())));
+
+				Stream Peer = Listener.AcceptTcpClient().GetStream();
+				List<string> Names = new List<string>();
+				while (Names.Count == 0 || Names.Last().EndsWith("PCTOC.txt") == false)
+				{
+					Assert.Equal("FILE", ReadString(Peer));
+					Names.Add(ReadString(Peer));
+					byte[] Bytes = Read(Peer, ReadInt32(Peer));
+					Assert.Equal(File.ReadAllBytes(Names.Last()), Bytes);
+					Assert.Equal(CRC(Bytes), (uint)ReadInt32(Peer));
+				}
+				Assert.Contains(@"..\ExampleGame\Content\a.txt", Names);
+				Assert.True(Names.Count > 2);
+				File.Open(Names[0], FileMode.Open, FileAccess.Write).Close();
+			}
+			finally
+			{
+				Listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void TargetSyncFailsWhenAHostRefuses()
+		{
+			StringBuilder Output = new StringBuilder();
+			Assert.False(TestTree.PC().TargetSync(Settings(Output)));
+			Assert.Contains("SocketException", Output.ToString());
+		}
+
+		[Fact]
+		public void ValuesGoThroughAPeerAndBack()
+		{
+			TcpListener Listener = new TcpListener(IPAddress.Loopback, 21408);
+			Listener.Start();
+			try
+			{
+				SyncFileSocket Socket = new SyncFileSocket();
+				Assert.True(Socket.Connect("127.0.0.1", TestTree.Settings(new StringBuilder())));
+				NetworkStream Echo = Listener.AcceptTcpClient().GetStream();
+				new Thread(() => Echo.CopyTo(Echo)) { IsBackground = true }.Start();
+
+				int Number = 0;
+				Assert.True(Socket.SendInt32(-21408));
+				Assert.True(Socket.ReceiveInt32(ref Number));
+				Assert.Equal(-21408, Number);
+
+				string Text = null;
+				string Long = new string('\u00e9', 5000);
+				Assert.True(Socket.SendString(Long));
+				Assert.True(Socket.ReceiveString(ref Text));
+				Assert.Equal(Long + "\0", Text);
+
+				Assert.True(Socket.SendString(""));
+				Assert.True(Socket.ReceiveString(ref Text));
+				Assert.Equal("\0", Text);
+			}
+			finally
+			{
+				Listener.Stop();
+			}
+		}
+	}
+}
