@@ -297,11 +297,14 @@ namespace ConsoleInterface
 						BytesLeft -= NumBytes;
 						CalcCRC( Bytes, NumBytes, ref CRC );
 
+						// One reference is added per connection before any async send starts, so
+						// no send's completion can return the buffer while another send is pending.
 						foreach( SyncFileSocket s in Connections )
 						{
-							// One reference is added per connection before each async send so the
-							// buffer outlives every pending send.
 							Bytes.AddRef();
+						}
+						foreach( SyncFileSocket s in Connections )
+						{
 							s.SendBytesAsync( Bytes, NumBytes );
 						}
 					}

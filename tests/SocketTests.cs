@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ConsoleInterface.Tests
@@ -59,17 +60,16 @@ namespace ConsoleInterface.Tests
 			return BuildSettings;
 		}
 
-		[Fact]
-		public void TargetSyncSendsEachFileWithItsCRC()
+		/// <summary>
+		/// Reads what TargetSync sends one host, up to its TOC, checking each file's bytes and CRC.
+		/// The connection closes on a failed check, so the sender stops waiting on this host.
+		/// </summary>
+		static List<string> ReadFiles(TcpListener Listener)
 		{
-			Platform PC = TestTree.PC();
-			TcpListener Listener = new TcpListener(IPAddress.Loopback, 21408);
-			Listener.Start();
-			try
+			using (TcpClient Client = Listener.AcceptTcpClient())
 			{
-				Assert.True(PC.TargetSync(Settings(new StringBuilder())));
-
-				Stream Peer = Listener.AcceptTcpClient().GetStream();
+				Client.ReceiveTimeout = 30000;
+				Stream Peer = Client.GetStream();
 				List<string> Names = new List<string>();
 				while (Names.Count == 0 || Names.Last().EndsWith("PCTOC.txt") == false)
 				{
@@ -79,13 +79,49 @@ namespace ConsoleInterface.Tests
 					Assert.Equal(File.ReadAllBytes(Names.Last()), Bytes);
 					Assert.Equal(CRC(Bytes), (uint)ReadInt32(Peer));
 				}
-				Assert.Contains(@"..\ExampleGame\Content\a.txt", Names);
-				Assert.True(Names.Count > 2);
-				File.Open(Names[0], FileMode.Open, FileAccess.Write).Close();
+				return Names;
+			}
+		}
+
+		[Fact]
+		public void TargetSyncSendsEachFileWithItsCRC()
+		{
+			Platform PC = TestTree.PC();
+			TOCSettings BuildSettings = Settings(new StringBuilder());
+			BuildSettings.TargetsToSync.Add("127.0.0.2");
+			Random Random = new Random();
+			string[] Large = Enumerable.Range(0, 8).Select(Index => Path.Combine(TestTree.Game, "Content", "Large" + Index + ".txt")).ToArray();
+			foreach (string Name in Large)
+			{
+				byte[] Bytes = new byte[300000];
+				Random.NextBytes(Bytes);
+				File.WriteAllBytes(Name, Bytes);
+			}
+			List<TcpListener> Listeners = new List<TcpListener>();
+			try
+			{
+				List<Task<List<string>>> Readers = new List<Task<List<string>>>();
+				foreach (string Host in BuildSettings.TargetsToSync)
+				{
+					TcpListener Listener = new TcpListener(IPAddress.Parse(Host), 21408);
+					Listeners.Add(Listener);
+					Listener.Start();
+					Readers.Add(Task.Run(() => ReadFiles(Listener)));
+				}
+
+				Assert.True(PC.TargetSync(BuildSettings));
+
+				foreach (Task<List<string>> Reader in Readers)
+				{
+					Assert.Contains(@"..\ExampleGame\Content\a.txt", Reader.Result);
+					Assert.Contains(@"..\ExampleGame\Content\Large7.txt", Reader.Result);
+				}
+				File.Open(Readers[0].Result[0], FileMode.Open, FileAccess.Write).Close();
 			}
 			finally
 			{
-				Listener.Stop();
+				Listeners.ForEach(Listener => Listener.Stop());
+				Array.ForEach(Large, File.Delete);
 			}
 		}
 
