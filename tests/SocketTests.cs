@@ -84,7 +84,7 @@ namespace ConsoleInterface.Tests
 		}
 
 		[Fact]
-		public void TargetSyncSendsEachFileWithItsCRC()
+		public async Task TargetSyncSendsEachFileWithItsCRC()
 		{
 			Platform PC = TestTree.PC();
 			TOCSettings BuildSettings = Settings(new StringBuilder());
@@ -111,12 +111,13 @@ namespace ConsoleInterface.Tests
 
 				Assert.True(PC.TargetSync(BuildSettings));
 
-				foreach (Task<List<string>> Reader in Readers)
+				List<string>[] Received = await Task.WhenAll(Readers);
+				foreach (List<string> Names in Received)
 				{
-					Assert.Contains(@"..\ExampleGame\Content\a.txt", Reader.Result);
-					Assert.Contains(@"..\ExampleGame\Content\Large7.txt", Reader.Result);
+					Assert.Contains(@"..\ExampleGame\Content\a.txt", Names);
+					Assert.Contains(@"..\ExampleGame\Content\Large7.txt", Names);
 				}
-				File.Open(Readers[0].Result[0], FileMode.Open, FileAccess.Write).Close();
+				File.Open(Received[0][0], FileMode.Open, FileAccess.Write).Close();
 			}
 			finally
 			{
