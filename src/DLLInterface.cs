@@ -111,6 +111,10 @@ namespace ConsoleInterface
 					Ex = x.ToString();
 					System.Console.WriteLine(Ex);
 					Debug.WriteLine( Ex );
+					if (Reader != null)
+					{
+						Reader.Dispose();
+					}
 
 					// An empty settings object replaces the failed load so later platform loads
 					// never receive null, and the next call will not retry the file.

@@ -1473,8 +1473,6 @@ namespace ConsoleInterface
 
 					SucceededCopying = false;
                     RetryCount = 0;
-                    // DstFile is not refreshed inside this loop, so a missing file stays missing
-                    // for all 10 tries, with no wait between them.
                     while ((SucceededCopying == false) && (RetryCount < 10))
 					{
 						if (DstFile.Exists == true)
@@ -1502,6 +1500,8 @@ namespace ConsoleInterface
 							{
                                 BuildSettings.WriteLine( Color.Orange, "=> NETWORK READ ERROR\r\n" );
 							}
+							Thread.Sleep( 60 * 1000 ); // 60 seconds
+							DstFile.Refresh();
 						}
 					}
 
@@ -1524,13 +1524,12 @@ namespace ConsoleInterface
         /// </summary>
         private string CreateCRC(FileInfo SrcFile)
         {
-            MD5CryptoServiceProvider Hasher = null;
-            Hasher = new MD5CryptoServiceProvider();
-
-            FileStream SourceStream = null;
-            SourceStream = SrcFile.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
-            byte[] ThisFinal = Hasher.ComputeHash(SourceStream);
-            SourceStream.Close();
+            byte[] ThisFinal = null;
+            using (MD5CryptoServiceProvider Hasher = new MD5CryptoServiceProvider())
+            using (FileStream SourceStream = SrcFile.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                ThisFinal = Hasher.ComputeHash(SourceStream);
+            }
 
             StringBuilder ResultStringBuilder = null;
 

@@ -120,10 +120,17 @@ namespace ConsoleInterface
 			{
 				// A short synchronous send counts as failure; the caller is not told how many
 				// bytes went out. Waiting on an async send keeps it in order behind the pending
-				// SendBytesAsync calls, which a plain Send can overtake under Mono.
-				if( mSocket.EndSend( mSocket.BeginSend( Bytes, 0, Bytes.Length, SocketFlags.None, null, null ) ) == Bytes.Length )
+				// SendBytesAsync calls, which a plain Send can overtake under Mono. A dropped
+				// connection counts as failure too.
+				try
 				{
-					bSuccess = true;
+					if( mSocket.EndSend( mSocket.BeginSend( Bytes, 0, Bytes.Length, SocketFlags.None, null, null ) ) == Bytes.Length )
+					{
+						bSuccess = true;
+					}
+				}
+				catch( SocketException )
+				{
 				}
 			}
 			return bSuccess;
@@ -138,8 +145,14 @@ namespace ConsoleInterface
 			if( mSocket != null && mSocket.Connected == true )
 			{
 				// The buffer is not copied, so it must stay unmodified until OnSend releases it.
-				mSocket.BeginSend( Bytes.Array, Bytes.Offset, NumBytes, SocketFlags.None, new AsyncCallback(OnSend), Bytes );
-				bSuccess = true;
+				try
+				{
+					mSocket.BeginSend( Bytes.Array, Bytes.Offset, NumBytes, SocketFlags.None, new AsyncCallback(OnSend), Bytes );
+					bSuccess = true;
+				}
+				catch( SocketException )
+				{
+				}
 			}
 			return bSuccess;
 		}
@@ -239,9 +252,6 @@ namespace ConsoleInterface
 					}
 					if( bReceived )
 					{
-						// A terminating zero byte is appended and decoded too, so OutValue ends
-						// with a '\0' character.
-						StrRec.WriteByte( 0 );
 						OutValue = Encoding.UTF8.GetString( StrRec.GetBuffer(), 0, (int)StrRec.Length );
 					}
 				}
@@ -267,9 +277,10 @@ namespace ConsoleInterface
 			int NumBytes	= 0;
 			foreach( TOCInfo TOCEntry in TOC )
 			{
+				FileStream Reader = null;
 				try
 				{
-					FileStream Reader	= new FileStream( TOCEntry.FileName, FileMode.Open, FileAccess.Read );
+					Reader				= new FileStream( TOCEntry.FileName, FileMode.Open, FileAccess.Read );
 					// Files of 2 GB or more overflow this int cast.
 					int BytesLeft		= (int) Reader.Length;
 					uint CRC			= 0;
@@ -299,13 +310,17 @@ namespace ConsoleInterface
 
 						// One reference is added per connection before any async send starts, so
 						// no send's completion can return the buffer while another send is pending.
+						// A send that does not start drops its reference here.
 						foreach( SyncFileSocket s in Connections )
 						{
 							Bytes.AddRef();
 						}
 						foreach( SyncFileSocket s in Connections )
 						{
-							s.SendBytesAsync( Bytes, NumBytes );
+							if( s.SendBytesAsync( Bytes, NumBytes ) == false && Bytes.Release() == 0 )
+							{
+								mBufferPoolMgr.ReturnBuffer( Bytes );
+							}
 						}
 					}
 
@@ -314,13 +329,19 @@ namespace ConsoleInterface
 					{
 						s.SendUInt32( CRC );
 					}
-					Reader.Close();
 				}
 				catch( Exception )
 				{
 					// A file that cannot be opened or read is skipped with no message. If the
 					// failure comes after the header was sent, that file gets no CRC.
 					continue;
+				}
+				finally
+				{
+					if( Reader != null )
+					{
+						Reader.Close();
+					}
 				}
 			}
 		}

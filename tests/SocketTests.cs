@@ -109,7 +109,15 @@ namespace ConsoleInterface.Tests
 					Readers.Add(Task.Run(() => ReadFiles(Listener)));
 				}
 
+				// A host that drops its connection at once must not cost the others a file.
+				TcpListener Dropping = new TcpListener(IPAddress.Parse("127.0.0.3"), 21408);
+				Listeners.Add(Dropping);
+				Dropping.Start();
+				BuildSettings.TargetsToSync.Add("127.0.0.3");
+				Task Drop = Task.Run(() => Dropping.AcceptTcpClient().Client.Close(0));
+
 				Assert.True(PC.TargetSync(BuildSettings));
+				await Drop;
 
 				List<string>[] Received = await Task.WhenAll(Readers);
 				foreach (List<string> Names in Received)
@@ -155,11 +163,11 @@ namespace ConsoleInterface.Tests
 				string Long = new string('\u00e9', 5000);
 				Assert.True(Socket.SendString(Long));
 				Assert.True(Socket.ReceiveString(ref Text));
-				Assert.Equal(Long + "\0", Text);
+				Assert.Equal(Long, Text);
 
 				Assert.True(Socket.SendString(""));
 				Assert.True(Socket.ReceiveString(ref Text));
-				Assert.Equal("\0", Text);
+				Assert.Equal("", Text);
 			}
 			finally
 			{
