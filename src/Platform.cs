@@ -1035,27 +1035,28 @@ namespace ConsoleInterface
 				}
 
                 File.Delete(TOCPath);
-                TOCOutputStream = new StreamWriter(TOCPath, false);
-
-                foreach (TOCInfo CurrentInfo in TOC)
+                using (TOCOutputStream = new StreamWriter(TOCPath, false))
                 {
-                    Info = CurrentInfo;
-
-                    if (Info.bIsForTOC == false)
-                        continue;
-
-                    if (Info.CRC != null)
+                    foreach (TOCInfo CurrentInfo in TOC)
                     {
-                        // Writes the same field order that TocRead parses back.
-                        TOCOutputStream.WriteLine("{0} {1} {2} {3}", Info.Size, Info.CompressedSize, Info.FileName, Info.CRC);
+                        Info = CurrentInfo;
+
+                        if (Info.bIsForTOC == false)
+                            continue;
+
+                        if (Info.CRC != null)
+                        {
+                            // Writes the same field order that TocRead parses back.
+                            TOCOutputStream.WriteLine("{0} {1} {2} {3}", Info.Size, Info.CompressedSize, Info.FileName, Info.CRC);
+                        }
+                        else
+                        {
+                            TOCOutputStream.WriteLine("{0} {1} {2} 0", Info.Size, Info.CompressedSize, Info.FileName);
+                        }
                     }
-                    else
-                    {
-                        TOCOutputStream.WriteLine("{0} {1} {2} 0", Info.Size, Info.CompressedSize, Info.FileName);
-                    }
+
+                    TOCOutputStream.Close();
                 }
-
-                TOCOutputStream.Close();
             }
             catch (Exception ex)
             {
