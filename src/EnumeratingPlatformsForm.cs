@@ -20,17 +20,17 @@ namespace ConsoleInterface
 		/// </summary>
 		public EnumeratingPlatformsForm( ManualResetEvent LifetimeEvent )
 		{
-			bool DisposeOfWindow = false;
+			bool bConstructed = false;
 			try
 			{
 				InitializeComponent();
 				Text = string.Format("{0}: {1}", Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location), Text);
 				mAliveEvent = LifetimeEvent;
-				DisposeOfWindow = true;
+				bConstructed = true;
 			}
 			finally
 			{
-				if (DisposeOfWindow == false)
+				if (bConstructed == false)
 				{
 					base.Dispose(true);
 				}

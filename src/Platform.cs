@@ -103,11 +103,11 @@ namespace ConsoleInterface
                 }
 
                 DefaultTargetReturn = null;
-                foreach ( PlatformTarget CurerntTarget in mTargets.Values )
+                foreach ( PlatformTarget CurrentTarget in mTargets.Values )
                 {                   
-                    if ( CurerntTarget.IsDefault )
+                    if ( CurrentTarget.IsDefault )
                     {
-                        DefaultTargetReturn = CurerntTarget;
+                        DefaultTargetReturn = CurrentTarget;
                         break;
                     }
                 }
@@ -720,9 +720,9 @@ namespace ConsoleInterface
 						// Check the filename first
 						if (FileNameFilters != null)
 						{
-							foreach (string CurrentFilter2 in FileNameFilters)
+							foreach (string CurrentFilter in FileNameFilters)
 							{
-								if (FilterFileName(CurrentFile.Name, CurrentFilter2) == true)
+								if (FilterFileName(CurrentFile.Name, CurrentFilter) == true)
 								{
 									IncludeFile = false;
 									break;
@@ -733,9 +733,9 @@ namespace ConsoleInterface
 						// Check directory next
 						if (DirectoryNameFilters != null)
 						{
-							foreach (string CurrentFilter3 in DirectoryNameFilters)
+							foreach (string CurrentFilter in DirectoryNameFilters)
 							{
-								if (FilterDirectory(CurrentFile.FullName, CurrentFilter3) == true)
+								if (FilterDirectory(CurrentFile.FullName, CurrentFilter) == true)
 								{
 									IncludeFile = false;
 									break;
@@ -894,7 +894,7 @@ namespace ConsoleInterface
             string[] TOCFileLines = null;
             List<TOCInfo> OldTOC = null;
             string[] TOCLine = null;
-            string PlainLangNeeded = null;
+            string TOCCRC = null;
             string UnrealPath = null;
 
             try
@@ -926,17 +926,17 @@ namespace ConsoleInterface
                         UnrealPath = TOCLine[2];
                         if (TOCLine.Length > 3)
                         {
-                            PlainLangNeeded = TOCLine[3];
+                            TOCCRC = TOCLine[3];
                         }
                         else
                         {
-                            PlainLangNeeded = "0";
+                            TOCCRC = "0";
                         }
                         // The old TOC has no per-file times; TocMerge compares against the TOC
                         // file's own time instead.
                         DateTime WriteTime = new DateTime(0);
 
-                        OldTOC.Add(new TOCInfo(UnrealPath, PlainLangNeeded, WriteTime, TOCSize, TOCCompressedSize, null));
+                        OldTOC.Add(new TOCInfo(UnrealPath, TOCCRC, WriteTime, TOCSize, TOCCompressedSize, null));
                     }
                 }
             catch (Exception)
@@ -1156,14 +1156,13 @@ namespace ConsoleInterface
         
 		private bool PcSync(List<List<TOCInfo>> TOCList, TOCSettings BuildSettings)
 		{
-			List<string> CRCMismatchedFiles = null;
+			List<string> TargetPaths = null;
 			bool IsReturnSuccess = true;
 
-			// Despite its name, this list holds the destination target paths that PcInit fills.
-			CRCMismatchedFiles = new List<string>();
+			TargetPaths = new List<string>();
 			
 			// Set up the destination paths first
-			if (PcInit(BuildSettings, CRCMismatchedFiles) == false)
+			if (PcInit(BuildSettings, TargetPaths) == false)
 			{
 				return false;
 			}
@@ -1175,8 +1174,8 @@ namespace ConsoleInterface
 			long NumBytesPublished = 0;
 			// Syncable files are copied first, then the rest. Non-short-circuit & makes the second
 			// pass run even when the first fails.
-			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, CRCMismatchedFiles, TOCList, true, ref NumBytesPublished);
-			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, CRCMismatchedFiles, TOCList, false, ref NumBytesPublished);
+			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, TargetPaths, TOCList, true, ref NumBytesPublished);
+			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, TargetPaths, TOCList, false, ref NumBytesPublished);
 
             // NumBytesPublished already sums over all targets.
             long TotalSync = NumBytesPublished;
@@ -1525,20 +1524,20 @@ namespace ConsoleInterface
         /// </summary>
         private string CreateCRC(FileInfo SrcFile)
         {
-            byte[] ThisFinal = null;
+            byte[] Hash = null;
             using (MD5CryptoServiceProvider Hasher = new MD5CryptoServiceProvider())
             using (FileStream SourceStream = SrcFile.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                ThisFinal = Hasher.ComputeHash(SourceStream);
+                Hash = Hasher.ComputeHash(SourceStream);
             }
 
             StringBuilder ResultStringBuilder = null;
 
-            ResultStringBuilder = new StringBuilder(ThisFinal.Length * 2);
+            ResultStringBuilder = new StringBuilder(Hash.Length * 2);
 
-            for (int Index = 0; Index < ThisFinal.Length; Index++)
+            for (int Index = 0; Index < Hash.Length; Index++)
             {
-                byte HexElement = ThisFinal[Index];
+                byte HexElement = Hash[Index];
                 ResultStringBuilder.Append(HexElement.ToString("x2"));
             }
 
@@ -1906,11 +1905,11 @@ namespace ConsoleInterface
         public bool TargetSync(TOCSettings BuildSettings, string TagSetName,
                                 SaveIsoDelegate SaveIso, SaveZipDelegate SaveZip)
         {
-            List<List<TOCInfo>>       BILDABLETOCList             = null;
+            List<List<TOCInfo>>       TOCList                     = null;
             bool                       IsReturnSuccess             = false;
             string                     Language                    = null;
             
-            BILDABLETOCList = new List<List<TOCInfo>>();
+            TOCList = new List<List<TOCInfo>>();
 
             IsReturnSuccess = true;
 
@@ -1919,7 +1918,7 @@ namespace ConsoleInterface
             foreach (string CurrentLanguage in BuildSettings.Languages)
             {
                 Language = CurrentLanguage;
-                BILDABLETOCList.Add(GenerateTOC(TagSetName, BuildSettings, Language));
+                TOCList.Add(GenerateTOC(TagSetName, BuildSettings, Language));
             }
 
             // NB: whether or not to actually sync is BuildSettings.NoSync, it is still worth it, instead of duplicating all the
@@ -1929,7 +1928,7 @@ namespace ConsoleInterface
 			if (BuildSettings.TargetsToSync.Count > 0)
 			{
                 // This calls another overload that takes the TOC list, not this method again.
-                if (!TargetSync( BuildSettings, BILDABLETOCList ))
+                if (!TargetSync( BuildSettings, TOCList ))
                 {
                     IsReturnSuccess = false;
                 }
@@ -1938,7 +1937,7 @@ namespace ConsoleInterface
             // Figure out what to do with the ToCs that were generated
             if (BuildSettings.DestinationPaths.Count > 0)
             {
-                if (!PcSync(BILDABLETOCList, BuildSettings))
+                if (!PcSync(TOCList, BuildSettings))
                 {
                     IsReturnSuccess = false;
                 }
@@ -1946,14 +1945,14 @@ namespace ConsoleInterface
 
             if ((BuildSettings.ZipFiles.Count > 0) && (SaveZip != null))
             {
-                if (SaveZip(BILDABLETOCList, BuildSettings) == false)
+                if (SaveZip(TOCList, BuildSettings) == false)
                 {
                     IsReturnSuccess = false;
                 }
             }
             if ((BuildSettings.IsoFiles.Count > 0) && (SaveIso != null))
             {
-                if (SaveIso(BILDABLETOCList, BuildSettings) == false)
+                if (SaveIso(TOCList, BuildSettings) == false)
                 {
                     IsReturnSuccess = false;
                 }
