@@ -61,11 +61,8 @@ namespace ConsoleInterface
         {
             get
             {
-                PlatformTarget[] PlatTargets = null;
-                Dictionary<string, PlatformTarget>.ValueCollection Targs = mTargets.Values;
-
-                PlatTargets = new PlatformTarget[Targs.Count];
-                Targs.CopyTo(PlatTargets, 0);
+                PlatformTarget[] PlatTargets = new PlatformTarget[mTargets.Count];
+                mTargets.Values.CopyTo(PlatTargets, 0);
 
                 return PlatTargets;
             }
@@ -75,8 +72,7 @@ namespace ConsoleInterface
         {
             get
             {
-                string PlatName = mType.ToString();
-                return PlatName;
+                return mType.ToString();
             }
         }
 
@@ -84,8 +80,7 @@ namespace ConsoleInterface
         {
             get
             {
-                PlatformType PlatType = mType;
-                return PlatType;
+                return mType;
             }
         }
 
@@ -95,14 +90,11 @@ namespace ConsoleInterface
             {
                 PlatformTarget DefaultTargetReturn = null;
 
-                DefaultTargetReturn = null;
-
                 if ( mConsoleSupport == null )
                 {
                     throw new InvalidOperationException("Invalid platform!");
                 }
 
-                DefaultTargetReturn = null;
                 foreach ( PlatformTarget CurrentTarget in mTargets.Values )
                 {                   
                     if ( CurrentTarget.IsDefault )
@@ -120,8 +112,7 @@ namespace ConsoleInterface
         {
             get
             {
-                int NumTargets = mTargetEnumerationCount;
-                return NumTargets;
+                return mTargetEnumerationCount;
             }
         }
 
@@ -134,8 +125,7 @@ namespace ConsoleInterface
                     throw new InvalidOperationException("Invalid platform!");
                 }
 
-                FConsoleSupport* Support = mConsoleSupport;
-                return Support;
+                return mConsoleSupport;
             }
         }
 
@@ -223,15 +213,6 @@ namespace ConsoleInterface
             string                      TOCPath = null;
             string                      CurrentRoot = null;
             string                      LibraryFullPath = null;
-
-            ExtraLanguagesNeeded = null;
-            ExtraGamesNeeded = null;
-            Games = null;
-            TextureExts = null;
-            CurrentRoot = null;
-            TOCPath = null;
-            LibraryFullPath = null;
-
 
             if ( null == BuildSettings )
             {
@@ -473,17 +454,11 @@ namespace ConsoleInterface
             DirectoryInfo CurrentDir = null;
             List<string> FileNameFilters = null;
             List<string> DirectoryNameFilters = null;
-            FileFilter[] Filters = null;
             List<string> CurrentFilterList = null;
             string ErrorString = null;
             string MachinePath = null;
-            string CurrentPlatform = null;
             string DynamicFilter = null;
-            string CurrentLanguage = null;
-            FileInfo[] FilesInFolder = null;
-            FileInfo CurrentFile = null;
             string LibraryFullPath = null;
-            string CurrentGame = null;
 
             int DynamicFilterCount;
             int FilterToUse;
@@ -505,8 +480,6 @@ namespace ConsoleInterface
 					SourceFolder = SourceFolder.Replace("%CODERMODE%", "");
 				}
 			}
-
-            LibraryFullPath = "";
 
             FixString(ref SourceFolder, BuildSettings, Language, TexExtension);
             FixString(ref SourcePattern, BuildSettings, Language, TexExtension);
@@ -549,13 +522,9 @@ namespace ConsoleInterface
                     FileInfo[] ListOfFiles = CurrentDir.GetFiles(SourcePattern, SearchScope);
 
                     // Run through all the filters
-                    FileNameFilters = null;
-                    DirectoryNameFilters = null;
-
 					if (CurSet.FileFilters != null)
 					{
-						Filters = CurSet.FileFilters;
-						foreach (FileFilter CurrentFilterObj in Filters)
+						foreach (FileFilter CurrentFilterObj in CurSet.FileFilters)
 						{
 							for (int FilterType = 0; FilterType < 2; ++FilterType)
 							{
@@ -564,8 +533,6 @@ namespace ConsoleInterface
 								// flag goes into both lists.
 								if ( !( ( CurrentFilterObj.bIsForFilename && FilterType != 0 ) || ( CurrentFilterObj.bIsForDirectory && FilterType != 1 ) ) )
 								{
-									CurrentFilterList = null;
-
 									if (FilterType == 0)
 									{
 										if (FileNameFilters == null)
@@ -586,7 +553,6 @@ namespace ConsoleInterface
 									}
 
 									DynamicFilter = CurrentFilterObj.Name;
-									DynamicFilterCount = 0;
 									FilterToUse = 0;
 									bFoundDynamicVar = false;
 
@@ -642,17 +608,15 @@ namespace ConsoleInterface
 												// is appended here. For example "Foo" becomes
 												// "FooGame". NOTROOTGAME below uses the bare name.
 												MachinePath = CurrentFilterObj.Name.Replace("%NOTGAME%", "{0}Game");
-												foreach (string CurrentGameString in NotGames)
+												foreach (string CurrentGame in NotGames)
 												{
-													CurrentGame = CurrentGameString;
 													CurrentFilterList.Add(string.Format(MachinePath, CurrentGame));
 												}
 												break;
 											case 2: // NOTROOTGAME
 												MachinePath = CurrentFilterObj.Name.Replace("%NOTROOTGAME%", "{0}");
-												foreach (string CurrentGameString in NotGames)
+												foreach (string CurrentGame in NotGames)
 												{
-													CurrentGame = CurrentGameString;
 													CurrentFilterList.Add(string.Format(MachinePath, CurrentGame));
 												}
 												break;
@@ -663,9 +627,8 @@ namespace ConsoleInterface
 												break;
 											case 4: // NOTLANGUAGE
 												MachinePath = CurrentFilterObj.Name.Replace("%NOTLANGUAGE%", "{0}");
-												foreach (string CurrentLanguageString in NotLanguages)
+												foreach (string CurrentLanguage in NotLanguages)
 												{
-													CurrentLanguage = CurrentLanguageString;
 													CurrentFilterList.Add(string.Format(MachinePath, CurrentLanguage));
 												}
 												break;
@@ -676,9 +639,8 @@ namespace ConsoleInterface
 												break;
 											case 6: // NOTPLATFORM
 												MachinePath = CurrentFilterObj.Name.Replace("%NOTPLATFORM%", "{0}");
-												foreach (string CurrentExtraPlatformString in NotPlatforms)
+												foreach (string CurrentPlatform in NotPlatforms)
 												{
-													CurrentPlatform = CurrentExtraPlatformString;
 													CurrentFilterList.Add(string.Format(MachinePath, CurrentPlatform));
 												}
 												break;
@@ -711,10 +673,8 @@ namespace ConsoleInterface
 
                     // Every file is checked against every expanded filter, and any single match
                     // excludes it. Filters can only remove files, never add them back.
-                    FilesInFolder = ListOfFiles;
-					foreach (FileInfo CurrentFileFromList in FilesInFolder)
+					foreach (FileInfo CurrentFile in ListOfFiles)
 					{
-						CurrentFile = CurrentFileFromList;
 						bool IncludeFile = true;
 
 						// Check the filename first
@@ -858,12 +818,10 @@ namespace ConsoleInterface
         /// <param name="TocLastWriteTime">The timestamp of the previous TOC</param>
         private void TocMerge(List<TOCInfo> CurrentTOC, List<TOCInfo> OldTOC, DateTime TocLastWriteTime)
         {
-            TOCInfo CurrentInfo = null;
             TOCInfo OldInfo = null;
 
-            foreach (TOCInfo Info in CurrentTOC)
+            foreach (TOCInfo CurrentInfo in CurrentTOC)
             {
-                CurrentInfo = Info;
                 OldInfo = TocFindInfoFromConsoleName(OldTOC, CurrentInfo.FileName);
                 if (OldInfo != null)
                 {
@@ -905,15 +863,14 @@ namespace ConsoleInterface
 
                 foreach (string Line in TOCFileLines)
                 {
-                    string TOCLineString = Line;
-                    if (TOCLineString.Length == 0)
+                    if (Line.Length == 0)
                     {
                         continue;
                     }
 
                     char[] SplitToken = { ' ' };
 
-                    TOCLine = TOCLineString.Split(SplitToken, StringSplitOptions.RemoveEmptyEntries);
+                    TOCLine = Line.Split(SplitToken, StringSplitOptions.RemoveEmptyEntries);
                     if (TOCLine.Length < 3)
                     {
                         // Just a blank line
@@ -949,7 +906,6 @@ namespace ConsoleInterface
 
         private void TocGenerateCRC(List<TOCInfo> TOC, string TOCFilename, TOCSettings BuildSettings)
         {
-            TOCInfo Info = null;
             string FullPath = null;
             FileInfo SourceFile = null;
 
@@ -957,10 +913,8 @@ namespace ConsoleInterface
 
             DateTime StartTime = DateTime.UtcNow;
 
-            foreach (TOCInfo CurrentInfo in TOC)
+            foreach (TOCInfo Info in TOC)
             {
-                Info = CurrentInfo;
-
                 if (Info.bIsForTOC == false)
                 {
                     continue;
@@ -1017,11 +971,8 @@ namespace ConsoleInterface
 
         private void TocWrite(List<TOCInfo> TOC, string TOCPath)
         {
-            TOCInfo Info = null;
 			FileInfo TOCFile = null;
 
-            StreamWriter TOCOutputStream = null;
-            Info = null;
             string ErrorString = null;
             try
             {
@@ -1035,12 +986,10 @@ namespace ConsoleInterface
 				}
 
                 File.Delete(TOCPath);
-                using (TOCOutputStream = new StreamWriter(TOCPath, false))
+                using (StreamWriter TOCOutputStream = new StreamWriter(TOCPath, false))
                 {
-                    foreach (TOCInfo CurrentInfo in TOC)
+                    foreach (TOCInfo Info in TOC)
                     {
-                        Info = CurrentInfo;
-
                         if (Info.bIsForTOC == false)
                             continue;
 
@@ -1068,15 +1017,12 @@ namespace ConsoleInterface
 
         private TOCInfo TocFindInfoFromConsoleName(List<TOCInfo> TOC, string ConsoleName)
         {
-            TOCInfo TOCInfoObj = null;
             foreach (TOCInfo CurrentInfo in TOC)
             {
-                TOCInfoObj = CurrentInfo;
-
-                if (TOCInfoObj.FileName.Equals(ConsoleName, StringComparison.OrdinalIgnoreCase))
+                if (CurrentInfo.FileName.Equals(ConsoleName, StringComparison.OrdinalIgnoreCase))
                 {
                     // Match
-                    return TOCInfoObj;
+                    return CurrentInfo;
                 }
             }
 
@@ -1091,21 +1037,15 @@ namespace ConsoleInterface
         /// </summary>
         private bool PcInit(TOCSettings BuildSettings, List<string> TargetPaths)
         {
-            string CurrentTarget = null;
             DirectoryInfo TargetFolder = null;
             string FullTargetPath = null;
             bool IsReturnSuccess = false;
             bool IsCreationNeeded = false;
-            Exception RelevantException = null;
-
-            FullTargetPath = null;
-            IsCreationNeeded = false;
 
             TargetPaths.Clear();
 
-            foreach (string CurrentTargetBasePath in BuildSettings.DestinationPaths)
+            foreach (string CurrentTarget in BuildSettings.DestinationPaths)
             {
-                CurrentTarget = CurrentTargetBasePath;
                 TargetFolder = new DirectoryInfo(CurrentTarget);
                 if (TargetFolder.Exists == false)
                 {
@@ -1123,8 +1063,7 @@ namespace ConsoleInterface
                         }
                         catch(Exception ex)
                         {
-                            RelevantException = ex;
-                            BuildSettings.WriteLine(Color.Red, string.Format("Error: {0}", RelevantException.Message));
+                            BuildSettings.WriteLine(Color.Red, string.Format("Error: {0}", ex.Message));
                         }
                         TargetFolder.Refresh();
                     }
@@ -1156,10 +1095,8 @@ namespace ConsoleInterface
         
 		private bool PcSync(List<List<TOCInfo>> TOCList, TOCSettings BuildSettings)
 		{
-			List<string> TargetPaths = null;
+			List<string> TargetPaths = new List<string>();
 			bool IsReturnSuccess = true;
-
-			TargetPaths = new List<string>();
 			
 			// Set up the destination paths first
 			if (PcInit(BuildSettings, TargetPaths) == false)
@@ -1178,15 +1115,14 @@ namespace ConsoleInterface
 			IsReturnSuccess = IsReturnSuccess & PcCopyFiles(BuildSettings, TargetPaths, TOCList, false, ref NumBytesPublished);
 
             // NumBytesPublished already sums over all targets.
-            long TotalSync = NumBytesPublished;
-            double SizeInGB = TotalSync / (double)(1024 * 1024 * 1024);
+            double SizeInGB = NumBytesPublished / (double)(1024 * 1024 * 1024);
 
 			DateTime EndTime = DateTime.UtcNow;
 			TimeSpan SyncTime = EndTime.Subtract(StartTime);
             BuildSettings.WriteLine(Color.Black, "\r\nOperation synced {0} GB taking {1}:{2}", SizeInGB.ToString("0.00"), SyncTime.Minutes.ToString(), SyncTime.Seconds.ToString("D2"));
             if (BuildSettings.VerboseOutput)
             {
-                BuildSettings.WriteLine(Color.Black, "[PERFCOUNTER] {0}PCSyncBytes {1}", BuildSettings.GameName, TotalSync.ToString());
+                BuildSettings.WriteLine(Color.Black, "[PERFCOUNTER] {0}PCSyncBytes {1}", BuildSettings.GameName, NumBytesPublished.ToString());
             }
 
 			BuildSettings.WriteLine(Color.Green, "[SYNCING WITH FOLDERS FINISHED]");
@@ -1275,28 +1211,17 @@ namespace ConsoleInterface
         /// </summary>
         private bool PcCopyFiles(TOCSettings BuildSettings, List<string> TargetPaths, List<List<TOCInfo>> TOCList, bool bDoSyncableFiles, ref long NumBytesPublished)
         {
-            Dictionary<string, string> FilesWritten      = null;
+            Dictionary<string, string> FilesWritten      = new Dictionary<string, string>();
             string                     AdjustedUnrealPath  = null;
-            List<string>               CRCMismatchedFiles  = null;
-            TOCInfo                    CurrentInfo         = null;
+            List<string>               CRCMismatchedFiles  = new List<string>();
             string                     DestinationPath     = null;
-            bool ReturnSuccess                  = false;
-            string CurrentTarget                = null;
 
-            FilesWritten = new Dictionary<string, string>();
-            CRCMismatchedFiles = new List<string>();
-            AdjustedUnrealPath = null;
-
-            foreach (string TargetPath in TargetPaths)
+            foreach (string CurrentTarget in TargetPaths)
             {
-                CurrentTarget = TargetPath;
-
                 foreach (List<TOCInfo> CurrentOuterTOC in TOCList)
                 {
-                    foreach (TOCInfo CurrentInnerInfo in CurrentOuterTOC)
+                    foreach (TOCInfo CurrentInfo in CurrentOuterTOC)
                     {
-                        CurrentInfo = CurrentInnerInfo;
-            
                         bool bSyncableType = false;
 
                         // Only sync files marked for sync that aren't the TOC
@@ -1329,16 +1254,14 @@ namespace ConsoleInterface
                                 {
                                     if (PcCopyFile(BuildSettings, CRCMismatchedFiles, DestinationPath, CurrentInfo.FileName, CurrentInfo.CRC) == false)
                                     {
-                                        ReturnSuccess = false;
-                                        return ReturnSuccess;
+                                        return false;
                                     }
                                 }
                                 else
                                 {
                                     if (PcCopyFile(BuildSettings, CRCMismatchedFiles, CurrentInfo.FileName, DestinationPath, CurrentInfo.CRC) == false)
                                     {
-                                       ReturnSuccess = false;
-                                       return ReturnSuccess;
+                                        return false;
                                     }
                                 }
                             }
@@ -1351,13 +1274,10 @@ namespace ConsoleInterface
 
             if (CRCMismatchedFiles.Count > 0)
             {
-                Color ErrorColor = Color.Red;
-
-				BuildSettings.WriteLine(ErrorColor, "[CRC MISMATCHED FILES]");
+				BuildSettings.WriteLine(Color.Red, "[CRC MISMATCHED FILES]");
 				foreach (string Filename in CRCMismatchedFiles)
 				{
-					ErrorColor = Color.Red;
-					BuildSettings.WriteLine( ErrorColor, Filename );
+					BuildSettings.WriteLine( Color.Red, Filename );
 				}
 			}
 
@@ -1378,11 +1298,8 @@ namespace ConsoleInterface
 			bool                     ReturnSuccess = true;
 			int                      RetryCount = 0;
 			bool                     SucceededCopying = false;
-			Exception                ExceptionToShow = null;
 			string                   ExceptionString = null;
 			string                   DstCRC = null;
-
-			ExceptionToShow = null;
 
 			// Are we copying? First make sure the file exists at all
 			SrcFile = new FileInfo(SourcePath);
@@ -1423,16 +1340,15 @@ namespace ConsoleInterface
 						}
 						catch (Exception ex)
 						{
-							ExceptionToShow = ex;
 							ReturnSuccess = false;
 							RetryCount++;
 
 							ExceptionString = "Unspecified";
 							try
 							{
-								if (ExceptionToShow.Message != null)
+								if (ex.Message != null)
 								{
-                                    ExceptionString = ExceptionToShow.Message;
+                                    ExceptionString = ex.Message;
 								}
 							}
 							catch (Exception)
@@ -1531,14 +1447,11 @@ namespace ConsoleInterface
                 Hash = Hasher.ComputeHash(SourceStream);
             }
 
-            StringBuilder ResultStringBuilder = null;
-
-            ResultStringBuilder = new StringBuilder(Hash.Length * 2);
+            StringBuilder ResultStringBuilder = new StringBuilder(Hash.Length * 2);
 
             for (int Index = 0; Index < Hash.Length; Index++)
             {
-                byte HexElement = Hash[Index];
-                ResultStringBuilder.Append(HexElement.ToString("x2"));
+                ResultStringBuilder.Append(Hash[Index].ToString("x2"));
             }
 
             return  ResultStringBuilder.ToString();
@@ -1711,8 +1624,7 @@ namespace ConsoleInterface
         
         public override string ToString()
         {
-            string PlatformName = mType.ToString();
-            return PlatformName;
+            return mType.ToString();
         }
 
         /// <summary>
@@ -1723,8 +1635,6 @@ namespace ConsoleInterface
         /// </summary>
         public List<TOCInfo> GenerateTOC(string TagSetName, TOCSettings BuildSettings, string Language)
         {
-            string[] Languages = null;
-
             string LanguageTOCName = null;
             string TOCFilenameWithPath = null;
             List<TOCInfo> ManifestTOC = null;
@@ -1734,14 +1644,6 @@ namespace ConsoleInterface
 
             TagSet[] TagSetArray = null;
             TagSet CurrentTagSet = null;
-
-            LanguageTOCName = null;
-            TOCFilenameWithPath = null;
-            SyncTags = null;
-            TagSetArray = null;
-            CurrentTagSet = null;
-            TOC = null;
-            TOCFile = null;
 
             if (null == BuildSettings)
             {
@@ -1755,8 +1657,7 @@ namespace ConsoleInterface
             // Force this if it has no languages
             if ( ( BuildSettings.Languages == null ) || ( BuildSettings.Languages.Length == 0 ) )
             {
-                Languages = new string[1] { "INT" };
-                BuildSettings.Languages = Languages;
+                BuildSettings.Languages = new string[1] { "INT" };
             }
 
             // Check to see if it's valid to build a TOC for this language
@@ -1799,7 +1700,6 @@ namespace ConsoleInterface
             BuildSettings.WriteLine( Color.Black, "Using TOC: {0}", TOCFilenameWithPath );
             
             // Find tag set requested to sync
-            SyncTags = null;
             // A tag set name that matches nothing only logs a note; the build goes on with null
             // tags.
             if (TagSetName != null)
@@ -1905,19 +1805,13 @@ namespace ConsoleInterface
         public bool TargetSync(TOCSettings BuildSettings, string TagSetName,
                                 SaveIsoDelegate SaveIso, SaveZipDelegate SaveZip)
         {
-            List<List<TOCInfo>>       TOCList                     = null;
-            bool                       IsReturnSuccess             = false;
-            string                     Language                    = null;
-            
-            TOCList = new List<List<TOCInfo>>();
-
-            IsReturnSuccess = true;
+            List<List<TOCInfo>>        TOCList                     = new List<List<TOCInfo>>();
+            bool                       IsReturnSuccess             = true;
 
             // One TOC per language. Sync, copy and the builders all run over the full list, and
             // any failing step marks the result false without stopping the later ones.
-            foreach (string CurrentLanguage in BuildSettings.Languages)
+            foreach (string Language in BuildSettings.Languages)
             {
-                Language = CurrentLanguage;
                 TOCList.Add(GenerateTOC(TagSetName, BuildSettings, Language));
             }
 
