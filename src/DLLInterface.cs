@@ -99,7 +99,7 @@ namespace ConsoleInterface
 					Reader = XmlReader.Create("CookerSync.xml");
 					Serializer = new XmlSerializer(typeof(SharedSettings));
 					mSharedSettings = (SharedSettings) Serializer.Deserialize(Reader);
-					IDisposable DisposableSerializer = (object)Serializer as IDisposable;
+					IDisposable DisposableSerializer = Serializer as IDisposable;
 					if (DisposableSerializer != null)
 					{
 						DisposableSerializer.Dispose();
