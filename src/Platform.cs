@@ -456,7 +456,7 @@ namespace ConsoleInterface
             List<string> DirectoryNameFilters = null;
             List<string> CurrentFilterList = null;
             string ErrorString = null;
-            string MachinePath = null;
+            string FormatString = null;
             string DynamicFilter = null;
             string LibraryFullPath = null;
 
@@ -600,48 +600,48 @@ namespace ConsoleInterface
 										switch (FilterToUse)
 										{
 											case 0: // GAME
-												MachinePath = CurrentFilterObj.Name.Replace("%GAME%", "{0}");
-												CurrentFilterList.Add(string.Format(MachinePath, BuildSettings.GameName));
+												FormatString = CurrentFilterObj.Name.Replace("%GAME%", "{0}");
+												CurrentFilterList.Add(string.Format(FormatString, BuildSettings.GameName));
 												break;
 											case 1: // NOTGAME
 												// Games in NotGames are bare root names, so "Game"
 												// is appended here. For example "Foo" becomes
 												// "FooGame". NOTROOTGAME below uses the bare name.
-												MachinePath = CurrentFilterObj.Name.Replace("%NOTGAME%", "{0}Game");
+												FormatString = CurrentFilterObj.Name.Replace("%NOTGAME%", "{0}Game");
 												foreach (string CurrentGame in NotGames)
 												{
-													CurrentFilterList.Add(string.Format(MachinePath, CurrentGame));
+													CurrentFilterList.Add(string.Format(FormatString, CurrentGame));
 												}
 												break;
 											case 2: // NOTROOTGAME
-												MachinePath = CurrentFilterObj.Name.Replace("%NOTROOTGAME%", "{0}");
+												FormatString = CurrentFilterObj.Name.Replace("%NOTROOTGAME%", "{0}");
 												foreach (string CurrentGame in NotGames)
 												{
-													CurrentFilterList.Add(string.Format(MachinePath, CurrentGame));
+													CurrentFilterList.Add(string.Format(FormatString, CurrentGame));
 												}
 												break;
 
 											case 3: // LANGUAGE
-												MachinePath = CurrentFilterObj.Name.Replace("%LANGUAGE%", "{0}");
-												CurrentFilterList.Add(string.Format(MachinePath, Language));
+												FormatString = CurrentFilterObj.Name.Replace("%LANGUAGE%", "{0}");
+												CurrentFilterList.Add(string.Format(FormatString, Language));
 												break;
 											case 4: // NOTLANGUAGE
-												MachinePath = CurrentFilterObj.Name.Replace("%NOTLANGUAGE%", "{0}");
+												FormatString = CurrentFilterObj.Name.Replace("%NOTLANGUAGE%", "{0}");
 												foreach (string CurrentLanguage in NotLanguages)
 												{
-													CurrentFilterList.Add(string.Format(MachinePath, CurrentLanguage));
+													CurrentFilterList.Add(string.Format(FormatString, CurrentLanguage));
 												}
 												break;
 
 											case 5: // PLATFORM
-												MachinePath = CurrentFilterObj.Name.Replace("%PLATFORM%", "{0}");
-												CurrentFilterList.Add(string.Format(MachinePath, mType.ToString()));
+												FormatString = CurrentFilterObj.Name.Replace("%PLATFORM%", "{0}");
+												CurrentFilterList.Add(string.Format(FormatString, mType.ToString()));
 												break;
 											case 6: // NOTPLATFORM
-												MachinePath = CurrentFilterObj.Name.Replace("%NOTPLATFORM%", "{0}");
+												FormatString = CurrentFilterObj.Name.Replace("%NOTPLATFORM%", "{0}");
 												foreach (string CurrentPlatform in NotPlatforms)
 												{
-													CurrentFilterList.Add(string.Format(MachinePath, CurrentPlatform));
+													CurrentFilterList.Add(string.Format(FormatString, CurrentPlatform));
 												}
 												break;
 
@@ -653,8 +653,8 @@ namespace ConsoleInterface
 												// it becomes "X.upk".
 												if ((TexExtension != null) && (TexExtension != ""))
 												{
-													MachinePath = CurrentFilterObj.Name.Replace("%TEXEXTENSION%", "_{0}");
-													CurrentFilterList.Add(string.Format(MachinePath, TexExtension));
+													FormatString = CurrentFilterObj.Name.Replace("%TEXEXTENSION%", "_{0}");
+													CurrentFilterList.Add(string.Format(FormatString, TexExtension));
 												}
 												else
 												{
@@ -792,9 +792,9 @@ namespace ConsoleInterface
                 {
                     // Going through string.Format means a '{' or '}' already in the string throws
                     // a FormatException.
-                    string MachinePath = Str.Replace("%TEXEXTENSION%", "_{0}");
+                    string FormatString = Str.Replace("%TEXEXTENSION%", "_{0}");
 
-                    Str = string.Format(MachinePath, TexExtension);
+                    Str = string.Format(FormatString, TexExtension);
                 }
                 else
                 {
