@@ -1479,55 +1479,34 @@ namespace ConsoleInterface
 
             int FileCharIndex = 0;
 
-            int NumStartFilters;
-            if (ChunkFilters[0].Length == 0)
-            {
-                NumStartFilters = 1;
-            }
-            else
-            {
-                NumStartFilters = 0;
-            }
-            bool bStartsWith = (NumStartFilters != 0); // "*" at start
+            bool bStartsWith = (ChunkFilters[0].Length == 0); // "*" at start
 
-            int NumEndFilters;
-            if (ChunkFilters[ChunkFilters.Length - 1].Length == 0)
-            {
-                NumEndFilters = 1;
-            }
-            else
-            {
-                NumEndFilters = 0;
-            }
-            bool bEndsWith = (NumEndFilters != 0); // "*" at the end
+            bool bEndsWith = (ChunkFilters[ChunkFilters.Length - 1].Length == 0); // "*" at the end
 
-            int ValidRange;
+            int NumFilterChunks;
             // A trailing empty chunk is left out of the count, so "*_SF*" needs to match only one
             // chunk, "_SF".
             if (ChunkFilters[ChunkFilters.Length - 1].Length == 0)
             {
-                ValidRange = ChunkFilters.Length - 1;
+                NumFilterChunks = ChunkFilters.Length - 1;
             }
             else
             {
-                ValidRange = ChunkFilters.Length;
+                NumFilterChunks = ChunkFilters.Length;
             }
-            int NumFilterChunks = ValidRange; // If the last chunk is a *, we don't care about it
 
-            int CurrentFilterChunk = 0;
-            int StartCharFilter;
+            int CurrentFilterChunk;
             // A leading '*' means matching starts at chunk 1, skipping the empty chunk 0. A filter
             // that is only "*" gives chunks "" and "", so start 1 equals count 1 and any name
             // passes.
             if (bStartsWith)
             {
-                StartCharFilter = 1;
+                CurrentFilterChunk = 1;
             }
             else
             {
-                StartCharFilter = 0;
+                CurrentFilterChunk = 0;
             }
-            CurrentFilterChunk = StartCharFilter;
 
             // Same amount of parsing as ::MatchesWildcard() in Core
             for (FileCharIndex = 0; FileCharIndex < FileName.Length && CurrentFilterChunk < NumFilterChunks; FileCharIndex++)
