@@ -44,7 +44,7 @@ namespace ConsoleInterface
 		/// <summary>
 		/// Returns the collection of loaded platforms.
 		/// </summary>
-		public static System.Collections.Generic.ICollection<Platform> Platforms
+		public static ICollection<Platform> Platforms
 		{
 			get
 			{
